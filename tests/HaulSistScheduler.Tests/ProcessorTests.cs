@@ -28,7 +28,7 @@ namespace LanviTia.HaulSist.Scheduler.Tests
             "AB12 CDE,12,2026:12:01,09:00:00,5,2,77,Ann Driver,1003,800,800,4.2,1,S3,0,0,0,0,65.5,,\n" +
             "AB12 CDE,12,2026:12:01,10:00:00,5,2,77,Ann Driver,4242,-800,0,4.1,1,,1,9,300,795,65.5,,";
         private static readonly Type processor = typeof(Error).Assembly.GetType("LanviTia.HaulSist.Scheduler.Processor");
-        private static readonly string mailDir = Path.Combine(Environment.GetEnvironmentVariable("HAULSIST_MAILDIR") ?? "/tmp/haulsist-mail", "new");
+        private static readonly string mailDir = "/tmp/haulsist-mail/new";
         private static readonly string logFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Log", "HaulSistScheduler.log");
         private readonly string import = Path.Combine(Path.GetTempPath(), "haulsist-" + Guid.NewGuid().ToString("N"));
 
