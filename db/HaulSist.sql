@@ -1,9 +1,7 @@
 -- The HaulSist database, its user and the tables that the scheduler reads and writes.
 CREATE DATABASE IF NOT EXISTS HaulSist;
 CREATE USER IF NOT EXISTS 'haulsist'@'localhost' IDENTIFIED BY 'haulsist';
-CREATE USER IF NOT EXISTS 'haulsist'@'%' IDENTIFIED BY 'haulsist';
 GRANT ALL ON HaulSist.* TO 'haulsist'@'localhost';
-GRANT ALL ON HaulSist.* TO 'haulsist'@'%';
 USE HaulSist;
 
 CREATE TABLE IF NOT EXISTS Company (

@@ -65,12 +65,10 @@ namespace LanviTia.HaulSist.Scheduler.Tests
         private void Company(bool emailVerified = true, bool webVerified = true, int days = 0) =>
             Sql("INSERT INTO Company (EmailVerified, WebAddressVerified, ImportFileLocate, DeleteHistoryDays, SmtpServer, SmtpPort, EmailFrom, EmailTo) VALUES (@p0, @p1, @p2, @p3, '127.0.0.1', 2525, 'scheduler@localhost', 'office@localhost')", emailVerified, webVerified, import, days);
 
-        private string Drop(string name, string lines)
+        private void Drop(string name, string lines)
         {
             Directory.CreateDirectory(import);
-            var path = Path.Combine(import, name + ".csv");
-            File.WriteAllText(path, Header + "\n" + lines + "\n");
-            return path;
+            File.WriteAllText(Path.Combine(import, name + ".csv"), Header + "\n" + lines + "\n");
         }
 
         private static Mutex Main()
@@ -237,7 +235,9 @@ namespace LanviTia.HaulSist.Scheduler.Tests
             Drop("broken", Good.Replace(",4242,", ",x,"));
             Run();
             Assert.True(In("Failed", "broken"));
-            Assert.Contains("error processing File", Mails().Single());
+            var mail = Mails().Single();
+            Assert.Contains("error processing File", mail);
+            Assert.Contains("attachment; filename=broken.csv", mail);
 
             var settings = (ApplicationSettingsBase)typeof(Error).Assembly.GetType("LanviTia.HaulSist.Scheduler.Properties.Settings").GetProperty("Default").GetValue(null);
             settings["ServerName"] = "localhost;Port=1";
