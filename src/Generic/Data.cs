@@ -44,6 +44,7 @@ namespace LanviTia.Generic.Data.DataAccess.MySQL
     /// </summary>
     public static class MySQLConnection
     {
+        private static readonly Dictionary<string, List<string>> columns = new Dictionary<string, List<string>>();
         public static string AppName { get; set; }
 
         public static MySqlConnection Open()
@@ -95,11 +96,10 @@ namespace LanviTia.Generic.Data.DataAccess.MySQL
         public static int Insert(MySqlTransaction tx, object o, string parentKey = null, int parentId = 0)
         {
             var t = o.GetType();
-            var columns = new List<string>();
-            using (var r = Command(tx.Connection, tx, "SELECT * FROM `" + t.Name + "` LIMIT 0").ExecuteReader())
-                for (int i = 0; i < r.FieldCount; i++)
-                    columns.Add(r.GetName(i));
-            var props = t.GetProperties().Where(p => columns.Contains(p.Name) && p.Name != t.Name + "ID" && p.Name != parentKey).ToList();
+            if (!columns.ContainsKey(t.Name))
+                using (var r = Command(tx.Connection, tx, "SELECT * FROM `" + t.Name + "` LIMIT 0").ExecuteReader())
+                    columns[t.Name] = Enumerable.Range(0, r.FieldCount).Select(r.GetName).ToList();
+            var props = t.GetProperties().Where(p => columns[t.Name].Contains(p.Name) && p.Name != t.Name + "ID" && p.Name != parentKey).ToList();
             var names = props.Select(p => p.Name).ToList();
             var values = props.Select(p => p.GetValue(o)).ToList();
             if (parentKey != null)
