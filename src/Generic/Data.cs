@@ -54,7 +54,7 @@ namespace LanviTia.Generic.Data.DataAccess.MySQL
             return c;
         }
 
-        public static MySqlCommand Command(MySqlConnection c, MySqlTransaction tx, string sql, params object[] values)
+        private static MySqlCommand Command(MySqlConnection c, MySqlTransaction tx, string sql, params object[] values)
         {
             var cmd = new MySqlCommand(sql, c, tx);
             for (int i = 0; i < values.Length; i++)
@@ -99,7 +99,7 @@ namespace LanviTia.Generic.Data.DataAccess.MySQL
             if (!columns.ContainsKey(t.Name))
                 using (var r = Command(tx.Connection, tx, "SELECT * FROM `" + t.Name + "` LIMIT 0").ExecuteReader())
                     columns[t.Name] = Enumerable.Range(0, r.FieldCount).Select(r.GetName).ToList();
-            var props = t.GetProperties().Where(p => columns[t.Name].Contains(p.Name) && p.Name != t.Name + "ID" && p.Name != parentKey).ToList();
+            var props = t.GetProperties().Where(p => columns[t.Name].Contains(p.Name) && p.Name != t.Name + "ID").ToList();
             var names = props.Select(p => p.Name).ToList();
             var values = props.Select(p => p.GetValue(o)).ToList();
             if (parentKey != null)
