@@ -452,10 +452,10 @@ namespace LanviTia.HaulSist.Scheduler
                 bool isEmpty = false;
                 foreach (HaulSistCSV rec in shCSVList)
                 {
-                    // A load starts at the first CSV line, or at the record right after a
+                    // A load starts at the earliest record, or at the record right after a
                     // load-type unload. Each load's first record goes into list and later becomes
                     // a Route and the LoadStartDate for vendors and unloads.
-                    if (rec.LineNumber == 1 | isEmpty)
+                    if (list.Count == 0 | isEmpty)
                     {
                         list.Add(rec);
                         isEmpty = false;

@@ -183,6 +183,11 @@ namespace LanviTia.HaulSist.Scheduler.Tests
             Assert.True(In("Failed", "good"));
             Assert.Contains("has already processed File", Mails().Single());
             Assert.Equal(1, Count("TourRequest"));
+
+            Drop("reversed", string.Join("\n", Good.Split('\n').Reverse()));
+            Run();
+            Assert.True(In("Success", "reversed"));
+            Assert.Equal(new[] { "1 2026-12-01 06:00:00", "2 2026-12-01 09:00:00" }, Rows("SELECT CONCAT_WS(' ', LoadNumber, LoadStartDate) FROM Route WHERE TourRequestID = (SELECT TourRequestID FROM TourRequest WHERE CSVFilename = 'reversed') ORDER BY LoadNumber"));
         }
 
         private static string[] Rows(string sql) => Sql(sql).Select(r => (string)r[0]).ToArray();
