@@ -41,7 +41,7 @@ namespace LanviTia.HaulSist.Scheduler
         private static extern bool ShowWindow(IntPtr hWnd, int nCmdShow);
 
         [DllImport("wininet.dll")]
-        private static extern bool InternetGetConnectedState(out int Description, int ReservedValue);
+        private static extern bool InternetGetConnectedState(out int flags, int reserved);
 
         public static string CSVFileName { get; set; }
 
@@ -52,13 +52,11 @@ namespace LanviTia.HaulSist.Scheduler
         private static void Main(string[] args)
         {
             ErrorEmail.AppName = AppName;
-            var handle = GetConsoleWindow();
-            ShowWindow(handle, SW_HIDE);
+            ShowWindow(GetConsoleWindow(), SW_HIDE);
             log4net.Config.XmlConfigurator.Configure();
-            int Description;
             Company _c;
             // Without a connection, or without a paid licence, nothing is read, purged or moved.
-            if (InternetGetConnectedState(out Description, 0))
+            if (InternetGetConnectedState(out _, 0))
             {
                 if (ValidUserCheck())
                 {
@@ -88,7 +86,7 @@ namespace LanviTia.HaulSist.Scheduler
             _c = null;
             try
             {
-                LanviTia.Generic.Data.DataAccess.CustomConnectionFactory.ServerName = LanviTia.HaulSist.Scheduler.Properties.Settings.Default.ServerName;
+                CustomConnectionFactory.ServerName = Settings.Default.ServerName;
                 var companyService = new CompanyService(true);
                 _c = companyService.GetCompany();
 
@@ -178,8 +176,7 @@ namespace LanviTia.HaulSist.Scheduler
                     {
                         // A file whose name already matches a saved tour request is reported and
                         // moved to Failed instead of being imported again.
-                        var req = new TourRequestService(true).Exists(CSVFileName);
-                        if (!req)
+                        if (!new TourRequestService(true).Exists(CSVFileName))
                         {
                             processCSVFile(_c, _t, _v, _d, _ec);
                         }
@@ -325,8 +322,7 @@ namespace LanviTia.HaulSist.Scheduler
 
         private static void processCSVFile(Company _c, List<Truck> _t, List<Vessel> _v, List<Depot> _d, List<ErrorCode> _ec)
         {
-            int Description;
-            if (InternetGetConnectedState(out Description, 0))
+            if (InternetGetConnectedState(out _, 0))
             {
                 TourRequest tr;
                 // Records are processed in time order, not file order, so every later step (first
@@ -339,10 +335,7 @@ namespace LanviTia.HaulSist.Scheduler
 
                 short count = 1;
                 int tripnr = 0;
-                decimal vol;
-                decimal tot;
-                vol = new decimal();
-                tot = new decimal();
+                decimal tot = decimal.Zero;
                 bool bexit = false;
                 // melvoDor is static and shared across files, so it is reset for each file before
                 // the scan.
@@ -387,7 +380,6 @@ namespace LanviTia.HaulSist.Scheduler
                         }
                     }
 
-                    vol = rec.Volume;
                     tot = rec.Total;
                     tripnr = rec.Trip_nr;
                     count++;
@@ -430,8 +422,7 @@ namespace LanviTia.HaulSist.Scheduler
 
                 tr.CSVFilename = CSVFileName;
 
-                Depot _depot = null;
-                _depot = _d.Where(dep => dep.Number == shCSVList[0].DepotNumber).FirstOrDefault();
+                var _depot = _d.Where(dep => dep.Number == shCSVList[0].DepotNumber).FirstOrDefault();
 
                 if (_depot != null)
                 {
@@ -584,8 +575,6 @@ namespace LanviTia.HaulSist.Scheduler
                             u.RecievingCustNo = Int32.Parse(unload.Number);
                         }
 
-                        Error e = null;
-
                         // A vessel number of zero or less is always reported as unknown. A
                         // positive number that isn't in the list is only created when melvoDor is
                         // set.
@@ -616,22 +605,20 @@ namespace LanviTia.HaulSist.Scheduler
                             }
                             else
                             {
-                                e = new Error { ErrorNumber = -2, ErrorDescription = "Vessel number " + unload.TransShip_Vessel_Number.ToString() + " unknown", ErrorType = ErrorTypes.General };
                                 if (err == null)
                                 {
                                     err = new List<Error>();
                                 }
-                                err.Add(e);
+                                err.Add(new Error { ErrorNumber = -2, ErrorDescription = "Vessel number " + unload.TransShip_Vessel_Number.ToString() + " unknown", ErrorType = ErrorTypes.General });
                             }
                         }
                         else
                         {
-                            e = new Error { ErrorNumber = -2, ErrorDescription = "Vessel number " + unload.TransShip_Vessel_Number.ToString() + " unknown", ErrorType = ErrorTypes.General };
                             if (err == null)
                             {
                                 err = new List<Error>();
                             }
-                            err.Add(e);
+                            err.Add(new Error { ErrorNumber = -2, ErrorDescription = "Vessel number " + unload.TransShip_Vessel_Number.ToString() + " unknown", ErrorType = ErrorTypes.General });
                         }
                         
                         u.TransshipVesselRegNo = unload.TransShip_Vessel_Number.ToString();
@@ -681,7 +668,7 @@ namespace LanviTia.HaulSist.Scheduler
                 tr.ProcessStatus = (int)ProcessStatus.Complete;
                 // Save may switch ProcessStatus to Error. That status, not the return value,
                 // decides whether the file is moved to Failed.
-                var tourResult = new TourRequestService(true).Save(tr, _c, err, _d, CSVFileName, logoEmail, processedFullFileName, defaultImportPath, melvoDor);
+                new TourRequestService(true).Save(tr, _c, err, _d, CSVFileName, logoEmail, processedFullFileName, defaultImportPath, melvoDor);
                 if (tr.ProcessStatus == (int)ProcessStatus.Error)
                 {
                     if (File.Exists(processedFullFileName))
@@ -699,7 +686,6 @@ namespace LanviTia.HaulSist.Scheduler
                         {
                             try
                             {
-                                var unloadList = (List<Unload>)tr.Unloads;
                                 List<string> lstLines = File.ReadAllLines(processedFullFileName).ToList();
                                 int index = 0;
                                 int changeBy = 7000000;
@@ -721,7 +707,7 @@ namespace LanviTia.HaulSist.Scheduler
                                             lstLines[index] = line.Remove(line.Length - 1, 1);
                                         }
 
-                                        foreach (var unload in unloadList)
+                                        foreach (var unload in tr.Unloads)
                                         {
                                             // A CSV line is matched to its unload by exact
                                             // timestamp equality, and only the first unload with

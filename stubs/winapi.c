@@ -9,11 +9,11 @@ void *GetConsoleWindow(void) { return NULL; }
 int ShowWindow(void *hWnd, int nCmdShow) { return 0; }
 
 /* Connected while a network interface other than loopback is up. */
-int InternetGetConnectedState(int *description, int reserved)
+int InternetGetConnectedState(int *flags, int reserved)
 {
     struct ifaddrs *list, *i;
     int up = 0;
-    *description = 0;
+    *flags = 0;
     if (getifaddrs(&list) != 0)
         return 0;
     for (i = list; i != NULL; i = i->ifa_next)
