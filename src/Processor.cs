@@ -32,7 +32,7 @@ namespace LanviTia.HaulSist.Scheduler
         private static readonly ILog log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         private const int SW_HIDE = 0;
         private const int SW_SHOW = 5;
-        private static Mutex m;
+        private static Mutex mutex;
 
         [DllImport("kernel32.dll")]
         private static extern IntPtr GetConsoleWindow();
@@ -63,7 +63,7 @@ namespace LanviTia.HaulSist.Scheduler
                     bool createdNew;
                     // Only one instance may run. A second instance beeps and exits, and the mutex
                     // is held in a static field until the process ends.
-                    m = new Mutex(true, AppName, out createdNew);
+                    mutex = new Mutex(true, AppName, out createdNew);
                     if (!createdNew)
                     {
                         SystemSounds.Beep.Play();
@@ -254,10 +254,10 @@ namespace LanviTia.HaulSist.Scheduler
                 }
                 else
                 {
-                    var sre1 = new EmailService();
-                    var sre = new List<Error>();
-                    sre.Add(new Error { ErrorNumber = -10, ErrorDescription = string.Format("Error processing File '{0}'. The file does not contain any records.", processedFullFileName), ErrorType = ErrorTypes.General });
-                    sre1.SendReport(_c, null, CSVFileName, 0, null, sre, logoEmail);
+                    var emailService = new EmailService();
+                    var errors = new List<Error>();
+                    errors.Add(new Error { ErrorNumber = -10, ErrorDescription = string.Format("Error processing File '{0}'. The file does not contain any records.", processedFullFileName), ErrorType = ErrorTypes.General });
+                    emailService.SendReport(_c, null, CSVFileName, 0, null, errors, logoEmail);
                     if (File.Exists(processedFullFileName))
                     {
                         FileSystem.MoveFile(processedFullFileName, Path.Combine(defaultImportPath, "Failed", CSVFileName + ".csv"), true);
@@ -267,13 +267,13 @@ namespace LanviTia.HaulSist.Scheduler
             catch (NotImplementedException nie)
             {
                 retVal = false;
-                var sre1 = new EmailService();
-                var sre = new List<Error>();
+                var emailService = new EmailService();
+                var errors = new List<Error>();
                 // Only the first line of the exception text is kept, with the type prefix removed,
                 // so the report shows just the message.
                 string err = Convert.ToString(nie).Split('\n')[0].Replace("System.NotImplementedException:", "").Trim();
-                sre.Add(new Error { ErrorNumber = -10, ErrorDescription = err, ErrorType = ErrorTypes.General });
-                sre1.SendReport(_c, null, CSVFileName, 0, null, sre, logoEmail);
+                errors.Add(new Error { ErrorNumber = -10, ErrorDescription = err, ErrorType = ErrorTypes.General });
+                emailService.SendReport(_c, null, CSVFileName, 0, null, errors, logoEmail);
                 if (File.Exists(processedFullFileName))
                 {
                     FileSystem.MoveFile(processedFullFileName, Path.Combine(defaultImportPath, "Failed", CSVFileName + ".csv"), true);
@@ -439,16 +439,16 @@ namespace LanviTia.HaulSist.Scheduler
                 }
 
                 short cnt = 1;
-                List<HaulSistCSV> list = new List<HaulSistCSV>();
+                List<HaulSistCSV> loadStarts = new List<HaulSistCSV>();
                 bool isEmpty = false;
                 foreach (HaulSistCSV rec in shCSVList)
                 {
                     // A load starts at the earliest record, or at the record right after a
-                    // load-type unload. Each load's first record goes into list and later becomes
-                    // a Route and the LoadStartDate for vendors and unloads.
-                    if (list.Count == 0 | isEmpty)
+                    // load-type unload. Each load's first record goes into loadStarts and later
+                    // becomes a Route and the LoadStartDate for vendors and unloads.
+                    if (loadStarts.Count == 0 | isEmpty)
                     {
-                        list.Add(rec);
+                        loadStarts.Add(rec);
                         isEmpty = false;
                     }
                     // A load-type unload (negative volume) closes the current load: it keeps the
@@ -489,9 +489,9 @@ namespace LanviTia.HaulSist.Scheduler
                     {
                         Vendor v = new Vendor();
                         v.LoadNumber = vendor.LoadNumber;
-                        // Each load number has exactly one entry in list, so this gives the start
-                        // time of the load this pickup belongs to.
-                        v.LoadStartDate = list.Where(l => l.LoadNumber == v.LoadNumber).FirstOrDefault().RealDateTime;
+                        // Each load number has exactly one entry in loadStarts, so this gives the
+                        // start time of the load this pickup belongs to.
+                        v.LoadStartDate = loadStarts.Where(l => l.LoadNumber == v.LoadNumber).FirstOrDefault().RealDateTime;
                         v.PickupDateTime = vendor.RealDateTime;
                         v.VendorNumber = vendor.Number;
                         v.CollectedLitres = vendor.Volume;
@@ -527,22 +527,22 @@ namespace LanviTia.HaulSist.Scheduler
                     }
                 }
 
-                if (list.Count > 0)
+                if (loadStarts.Count > 0)
                 {
                     tr.Routes = new List<Route>();
-                    foreach (var lst in list)
+                    foreach (var loadStart in loadStarts)
                     {
                         Route r = new Route();
-                        r.LoadNumber = lst.LoadNumber;
-                        r.LoadStartDate = lst.RealDateTime;
+                        r.LoadNumber = loadStart.LoadNumber;
+                        r.LoadStartDate = loadStart.RealDateTime;
                         // TripNo packs depot, route and a trailing 1. For example, depot 12 and
                         // route 34 give 12*10000 + 34*10 + 1 = 120341.
-                        r.TripNo = (lst.DepotNumber * 10000) + (lst.Route * 10) + 1;
+                        r.TripNo = (loadStart.DepotNumber * 10000) + (loadStart.Route * 10) + 1;
                         r.QualfTrip = "001";
                         // RouteNumber joins the digits as text rather than adding them. For
                         // example, depot 12 and route 34 give "12"+"34" = 1234, so depot 1 route
                         // 234 also gives 1234.
-                        r.RouteNumber = Int32.Parse(lst.DepotNumber.ToString() + lst.Route.ToString());
+                        r.RouteNumber = Int32.Parse(loadStart.DepotNumber.ToString() + loadStart.Route.ToString());
                         r.QualfRoute = "001";
                         r.ProductNo = "4";
                         r.QualfProduct = "001";
@@ -558,7 +558,7 @@ namespace LanviTia.HaulSist.Scheduler
                     {
                         Unload u = new Unload();
                         u.LoadNumber = unload.LoadNumber;
-                        u.LoadStartDate = list.Where(l => l.LoadNumber == u.LoadNumber).FirstOrDefault().RealDateTime;
+                        u.LoadStartDate = loadStarts.Where(l => l.LoadNumber == u.LoadNumber).FirstOrDefault().RealDateTime;
                         u.UnloadStartDate = unload.RealDateTime;
                         u.UnloadFinishDate = unload.RealDateTime;
                         u.Route = unload.Route;

@@ -74,7 +74,7 @@ namespace LanviTia.HaulSist.Scheduler.Tests
         private static Mutex Main()
         {
             processor.GetMethod("Main", Private).Invoke(null, new object[] { new string[0] });
-            return (Mutex)processor.GetField("m", Private).GetValue(null);
+            return (Mutex)processor.GetField("mutex", Private).GetValue(null);
         }
 
         private static void Run(bool ignoreLicenceCheck = true)
@@ -83,7 +83,7 @@ namespace LanviTia.HaulSist.Scheduler.Tests
             var m = Main();
             m?.ReleaseMutex();
             m?.Dispose();
-            processor.GetField("m", Private).SetValue(null, null);
+            processor.GetField("mutex", Private).SetValue(null, null);
         }
 
         private static string[] Mails() => Directory.GetFiles(mailDir).Select(f =>
@@ -118,7 +118,7 @@ namespace LanviTia.HaulSist.Scheduler.Tests
             Main().Dispose();
             first.ReleaseMutex();
             first.Dispose();
-            processor.GetField("m", Private).SetValue(null, null);
+            processor.GetField("mutex", Private).SetValue(null, null);
             Assert.True(In("Success", "first"));
             Assert.True(File.Exists(Path.Combine(import, "second.csv")));
         }
